@@ -43,7 +43,7 @@ namespace Common.Driver
                 switch (dataType)
                 {
                     case DataObject.DataObjectType.BYTE_Type:
-                        dataObject = new DataObject(bytes[pos]);
+                        dataObject = new DataObject((sbyte)bytes[pos]);
                         pos++;
                         break;
                     case DataObject.DataObjectType.UBYTE_Type:
@@ -238,7 +238,7 @@ namespace Common.Driver
             switch (item.ObjectType)
             {
                 case DataObject.DataObjectType.UBYTE_Type:
-                    o = (ushort)item.GetByte();
+                    o = (ushort)item.GetUByte();
                     break;
 
                 case DataObject.DataObjectType.USHORT_Type:

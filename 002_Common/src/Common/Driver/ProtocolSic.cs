@@ -747,13 +747,20 @@ namespace Common.Driver
 
         public override void _SendRead(Device pDevice, byte[] dataToSend, out byte[] readData)
         {
+            _Send(pDevice, dataToSend);
+            _Read(pDevice, out readData);
+        }
+
+
+
+        public override void _Read(Device pDevice, out byte[] readData)
+        {
             byte content = 0;
 
             byte[] data = new byte[1];
             readData = null;
             List<byte> tempReadData = new List<byte>();
             int returnType = 0;
-            _Send(pDevice, dataToSend);
 
             pDevice.SetTimeOut(CHR_TIMEOUT); //set timeout to CHR_TIMEOUT 
 
@@ -788,8 +795,8 @@ namespace Common.Driver
                             pDevice._Read(readBufferSic, out numRead, true);
 
                             uint crc = 0;
-                            ProtocolBase.calc_CRC_SIC(sicHeader, sicHeader.Length, crc);
-                            ProtocolBase.calc_CRC_SIC(readBufferSic, readBufferSic.Length, crc);
+                            crc = ProtocolBase.calc_CRC_SIC(sicHeader, sicHeader.Length, crc);
+                            crc = ProtocolBase.calc_CRC_SIC(readBufferSic, readBufferSic.Length, crc);
 
                             if (crc == 0x00) //data all right
                             {
