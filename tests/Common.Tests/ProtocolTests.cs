@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Text;
 using Common.Driver;
 using Xunit;
@@ -54,6 +55,64 @@ namespace Common.Tests
             Assert.Throws<ProtocolException>(() => msg.GetFloat(0));
             Assert.Throws<ProtocolException>(() => msg.GetString(7));
             Assert.Throws<ProtocolException>(() => new ProtocolMessage().ParseByteArray(new byte[] { 0xEE }));
+        }
+    
+        /// <summary>
+        /// A port that hands out prepared bytes and records what is sent to it.
+        /// </summary>
+        private class ScriptedDevice : Device
+        {
+            private readonly Queue<byte> input;
+            public readonly List<byte> Sent = new List<byte>();
+
+            public ScriptedDevice(byte[] bytes)
+            {
+                input = new Queue<byte>(bytes);
+            }
+
+            public override bool IsConnected() { return true; }
+            public override int CountRX() { return input.Count; }
+
+            public override uint _Send(byte[] buffer)
+            {
+                Sent.AddRange(buffer);
+                return (uint)buffer.Length;
+            }
+
+            public override void _Read(byte[] buffer, out int bytesReturned, bool doCreateTimeOutException)
+            {
+                bytesReturned = 0;
+                while (bytesReturned < buffer.Length && input.Count > 0)
+                    buffer[bytesReturned++] = input.Dequeue();
+            }
+        }
+
+        private static byte[] SicAnswer(byte[] data, bool corrupt)
+        {
+            List<byte> frame = new List<byte> { ProtocolSic.RTS, ProtocolSic.SOH, 0, INSTRTYPE.wavescandual, 0, 1, 0, 2, 5, (byte)data.Length, 0, 0, 0, 0, ProtocolSic.STX };
+            frame.AddRange(data);
+            uint crc = ProtocolBase.ComputeCRCCCITT(frame.ToArray(), 2, 12, 0);
+            crc = ProtocolBase.ComputeCRCCCITT(frame.ToArray(), 15, data.Length, crc);
+            frame.Add((byte)(crc >> 8));
+            frame.Add((byte)(crc ^ (corrupt ? 1u : 0u)));
+            return frame.ToArray();
+        }
+
+        [Fact]
+        public void SicReadTakesAGoodFrameAndRefusesACorruptOne()
+        {
+            byte[] data = { (byte)DataObject.DataObjectType.STRING_Type, (byte)'4', (byte)'8', 0 };
+            ScriptedDevice good = new ScriptedDevice(SicAnswer(data, false));
+            ProtocolMessage msg;
+            new ProtocolSic().Read(good, out msg);
+            Assert.Equal("48", msg.GetString(0));
+            Assert.Equal(INSTRTYPE.wavescandual, good.Info.InstType);
+            Assert.Equal(new byte[] { ProtocolSic.ACK, ProtocolSic.ACK }, good.Sent);
+
+            ScriptedDevice corrupt = new ScriptedDevice(SicAnswer(data, true));
+            DeviceError error = Assert.Throws<DeviceError>(() => new ProtocolSic().Read(corrupt, out msg));
+            Assert.Equal(DeviceError.ICE_CRC, error.ErrorNumber);
+            Assert.Equal(ProtocolSic.NAK, corrupt.Sent[corrupt.Sent.Count - 1]);
         }
     }
 }

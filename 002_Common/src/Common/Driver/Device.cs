@@ -344,15 +344,17 @@ namespace Common.Driver
         }
 
         /// <summary>
-        /// Only closes through the protocol when the port is not connected. An open port is left as
-        /// it is here.
+        /// Closes an open port, through the protocol when one is set, else with _Close(). A closed
+        /// port is left as it is.
         /// </summary>
         public void Close()
         {
-            if (IsConnected())
+            if (!IsConnected())
                 return;
             if (_pProtocol != null)
                 _pProtocol.Close(this);
+            else
+                _Close();
         }
 
         /// <summary>
