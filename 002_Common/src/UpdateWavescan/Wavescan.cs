@@ -505,7 +505,7 @@ namespace UpdateWavescan
 
         if (ProgressChanged != null) { ProgressChanged(-2, (int)-1); }
         Communication.SetSystemCommand(this.Id, false);
-        Communication.StopRs232(this.Id, true);
+        Communication.StopRs232(this.Id, false);
       }
       catch (Exception ex)
       {

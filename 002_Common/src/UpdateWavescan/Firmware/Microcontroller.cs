@@ -72,11 +72,9 @@ namespace UpdateWavescan.Firmware
                         }
                     }
 
-                    // The version block is read only when a map address was found and the last
-                    // record's address lies below the end of the image; reading moves the stream
-                    // position, so the trailing zeros that follow land after the version bytes,
-                    // not at the end.
-                    if (constAddress != 0 && address < (firmware.Position + firstAddress))
+                    // The version block is read only when a map address was found and its six
+                    // bytes lie inside the image.
+                    if (constAddress != 0 && constAddress >= firstAddress && constAddress + 6 <= (firmware.Length + firstAddress))
                     {
                         byte[] versData = new byte[6];
                         firmware.Position = constAddress - firstAddress;
@@ -91,6 +89,7 @@ namespace UpdateWavescan.Firmware
                     }
 
                     // Two zero bytes are always appended after the image.
+                    firmware.Position = firmware.Length;
                     firmware.WriteByte(0);
                     firmware.WriteByte(0);
                 }

@@ -7,7 +7,7 @@ using Xunit;
 // The tests share the singleton DeviceList and real ports.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace Common.Tests
+namespace UpdateFirmware.Tests
 {
     /// <summary>
     /// A wave-scan dual stand-in on COM3, listed once for the tests of a class.

@@ -3,7 +3,7 @@ using System.Text;
 using Common.Driver;
 using Xunit;
 
-namespace Common.Tests
+namespace UpdateFirmware.Tests
 {
     public class ProtocolTests
     {
