@@ -59,7 +59,7 @@ namespace UpdateFirmware.Tests
             }
         }
 
-        private void AssertUpload(Instrument.Upload upload, int block, uint address, byte[] image)
+        internal static void AssertUpload(Instrument.Upload upload, int block, uint address, byte[] image)
         {
             Assert.Equal(block, upload.Block);
             Assert.Equal(address, upload.Address);
