@@ -1,7 +1,8 @@
 // Stand-in for a measuring instrument on a serial port, which this machine lacks: one instrument on
 // a pseudo-terminal linked under its port name. It speaks LORVENEX I and the RS232 block transfer,
 // answers the commands that the updaters and the driver send, keeps the uploaded blocks in two RAM
-// blocks and checks each upload's CRC. It logs one line for each command it takes.
+// blocks and checks each upload's CRC; or it speaks LORVENEX II, answering the driver's probe, its
+// info request and the catalogue number. It logs one line for each command it takes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -62,10 +63,10 @@ namespace Instrument
             this.serialNr = serialNr;
             this.catNr = catNr;
             this.version = version;
-            if (protocol != "LORVENEX I")
+            if (protocol != "LORVENEX I" && protocol != "LORVENEX II")
                 throw new ArgumentException("Unknown protocol " + protocol);
             pty = new PseudoTerminal(portName);
-            thread = new Thread(RunSic) { IsBackground = true };
+            thread = new Thread(protocol == "LORVENEX I" ? (ThreadStart)RunSic : RunMac) { IsBackground = true };
             thread.Start();
         }
 
@@ -374,6 +375,65 @@ namespace Instrument
             }
             Write("Unknown command " + text + ": nothing done");
             return null;
+        }
+
+        #endregion
+
+        #region LORVENEX II
+
+        private const uint MagicNumber = 201392127;
+
+        /// <summary>
+        /// Each frame is answered by one frame. Bytes that stop coming for 50 ms before a frame is
+        /// whole, such as the lone 0x04 bytes of the driver's probe, are dropped.
+        /// </summary>
+        private void RunMac()
+        {
+            while (!stopping)
+            {
+                int first = pty.ReadByte(100);
+                byte[] more = first < 0 ? null : pty.Read(3, 50);
+                if (more == null)
+                    continue;
+                byte[] lengthBytes = new[] { (byte)first }.Concat(more).ToArray();
+                int length = BitConverter.ToInt32(lengthBytes, 0);
+                byte[] rest = length >= 4 && length <= 0x10000 ? pty.Read(length, 50) : null;
+                if (rest == null)
+                    continue;
+                byte[] frame = lengthBytes.Concat(rest).ToArray();
+                if (ProtocolBase.calc_CRC_16(frame, frame.Length - 2, 0) != BitConverter.ToUInt16(frame, frame.Length - 2))
+                {
+                    Write("Frame with a bad CRC: dropped");
+                    continue;
+                }
+                byte[] answer = ExecuteMac(frame.Skip(6).Take(length - 4).ToArray());
+                List<byte> reply = new List<byte>(BitConverter.GetBytes(2 + answer.Length + 2));
+                reply.AddRange(new byte[2]);
+                reply.AddRange(answer);
+                reply.AddRange(BitConverter.GetBytes((ushort)ProtocolBase.calc_CRC_16(reply.ToArray(), reply.Count, 0)));
+                pty.Write(reply.ToArray());
+            }
+        }
+
+        private byte[] ExecuteMac(byte[] payload)
+        {
+            if (payload.Length == 0)
+            {
+                Write("Probe: answered the magic number");
+                return BitConverter.GetBytes(MagicNumber);
+            }
+            if (payload.Length == 2 && payload[0] == 0 && payload[1] == 0)
+            {
+                Write("System 00 00: answered the whole info");
+                return Typed(name, serialNr, catNr, type, subType, "", FirmwareText);
+            }
+            if (payload.Length == 2 && payload[0] == 0x40 && payload[1] == 3)
+            {
+                Write("03: answered " + catNr);
+                return Typed(catNr);
+            }
+            Write(Hex(payload, 4) + ": answered with no payload");
+            return new byte[0];
         }
 
         #endregion

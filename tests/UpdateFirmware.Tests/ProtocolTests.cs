@@ -114,5 +114,27 @@ namespace UpdateFirmware.Tests
             Assert.Equal(DeviceError.ICE_CRC, error.ErrorNumber);
             Assert.Equal(ProtocolSic.NAK, corrupt.Sent[corrupt.Sent.Count - 1]);
         }
+    
+        private static byte[] MacFrame(int length, byte crcFlip)
+        {
+            List<byte> frame = new List<byte>(System.BitConverter.GetBytes(length));
+            frame.AddRange(new byte[] { 0, 0, (byte)DataObject.DataObjectType.UBYTE_Type, 200 });
+            uint crc = ProtocolBase.calc_CRC_16(frame.ToArray(), frame.Count, 0) ^ crcFlip;
+            frame.AddRange(new[] { (byte)crc, (byte)(crc >> 8) });
+            return frame.ToArray();
+        }
+
+        [Fact]
+        public void MacReadChecksTheFramesCrcAndLength()
+        {
+            ProtocolMessage msg;
+            new ProtocolMac().Read(new ScriptedDevice(MacFrame(6, 0)), out msg);
+            Assert.Equal(200, msg.GetUByte(0));
+
+            DeviceError badCrc = Assert.Throws<DeviceError>(() => new ProtocolMac().Read(new ScriptedDevice(MacFrame(6, 1)), out msg));
+            Assert.Equal(DeviceError.ICE_CRC, badCrc.ErrorNumber);
+            DeviceError badLength = Assert.Throws<DeviceError>(() => new ProtocolMac().Read(new ScriptedDevice(MacFrame(2, 0)), out msg));
+            Assert.Equal(DeviceError.ICE_INVALID_LENGTH, badLength.ErrorNumber);
+        }
     }
 }
