@@ -158,13 +158,18 @@ namespace UpdateFirmware.Tests
             instrument = new Instrument.Instrument("COM3", "LORVENEX I", INSTRTYPE.wavescandual, 0, 2, 1, 4, "wave-scan dual", "7654321", "4840", 300);
             List<DeviceInfo> devices;
             Assert.Null(Communication.ListDevices(out devices));
-            Communication.CloseAll();
+            ProtocolCommand cmd = new ProtocolCommand();
+            cmd.WriteByte(0x76);
+            cmd.WriteByte(0x05);
+            Assert.Null(Communication.SendCommand(devices[0].SerialNr, cmd));
             instrument.Dispose();
 
+            // The port is still open, as an update leaves it: the constructor's reopen fails.
             Wavescan wavescan = new Wavescan(Assert.Single(devices));
+            Assert.True(wavescan.HasError);
             wavescan.InfoChanged += messages.Add;
             wavescan.Startupdate();
-            Assert.True(wavescan.HasError);
+            Communication.CloseAll();
             Assert.Contains(messages, text => text.Contains("Error"));
         }
     }

@@ -189,10 +189,21 @@ namespace Common.Driver
                     // baudRate argument is then ignored.
                     ProtocolSic protocolSic = device.GetProtocol() as ProtocolSic;
 
-                    if (protocolSic != null)
-                        protocolSic.AutoBaudRate(device);
-                    else
-                        device.SetBaudRate(baudRate);
+                    try
+                    {
+                        if (protocolSic != null)
+                            protocolSic.AutoBaudRate(device);
+                        else
+                            device.SetBaudRate(baudRate);
+                    }
+                    catch (ProtocolException pe)
+                    {
+                        result = pe.Message;
+                    }
+                    catch (Exception e)
+                    {
+                        result = e.Message;
+                    }
                 }
                 else
                     result = "Null device object!";
