@@ -97,22 +97,22 @@ namespace UpdateFirmware.Tests
             Assert.Equal(new[] { FirmwareType.ftUC_WS_DUAL, FirmwareType.ftFPGA_WS_DUAL, FirmwareType.ftFPGA_WS_T_II }, FirmwareModule.EnabledFirmwareTypes.ToArray());
 
             FirmwareModule.EnabledFirmwareTypes.Clear();
-            File.WriteAllLines(paramFile, new[] { "MicroController=0", "FPGA=1", "FPGA_T=0", "FPGA_FFT=1" });
+            File.WriteAllLines(paramFile, new[] { "MicroController=0", "FPGA_T=0", "FPGA=1", "FPGA_FFT=1" });
             Assert.Null(FirmwareModule.LoadConfigFile());
             Assert.Equal(new[] { FirmwareType.ftFPGA_WS_DUAL, FirmwareType.ftFPGA_WS_FFT }, FirmwareModule.EnabledFirmwareTypes.ToArray());
 
-            string fftPath = Path.Combine(Path.GetTempPath(), "extern_fft.bit");
+            string fftPath = Path.Combine(Path.GetTempPath(), "Ext_FFT.bit");
             File.WriteAllBytes(fftPath, new byte[] { 1, 2, 3 });
             FirmwareModule.EnabledFirmwareTypes.Clear();
             File.WriteAllLines(paramFile, new[] { "FPGA_FFT=1", "fft_file_path = \"" + fftPath + "\"" });
             Assert.Null(FirmwareModule.LoadConfigFile());
             File.Delete(fftPath);
-            Assert.Equal("extern_fft.bit", FirmwareModule.FirmwareFpgaFft.AssemblyName);
+            Assert.Equal("Ext_FFT.bit", FirmwareModule.FirmwareFpgaFft.AssemblyName);
             // A file from disk carries the header with the placeholder version bytes 0xAB.
             byte[] fft = FirmwareModule.GetFirmwareBytesByType(FirmwareType.ftFPGA_WS_FFT);
             Assert.Equal(new byte[] { 0xAB, 0xAB, 0xAB }, fft.Take(3).ToArray());
             Assert.Equal(new byte[] { 0x80, 0x40, 0xC0 }, fft.Skip(11).ToArray());
-            Assert.Equal(new[] { "wave_scan_dual.mot 2.15", "FPGA_T_II_620503.bit", "extern_fft.bit" }, FirmwareModule.GetUsedFilesList());
+            Assert.Equal(new[] { "wave_scan_dual.mot 2.15", "FPGA_60052C.bit", "FPGA_T_II_620503.bit", "Ext_FFT.bit" }, FirmwareModule.GetUsedFilesList());
         }
 
         [Fact]

@@ -186,8 +186,6 @@ namespace UpdateWavescan.Firmware
 					{
 						EnabledFirmwareTypes.Add(FirmwareType.ftFPGA_WS_DUAL);
 					}
-					// Matching is by prefix, so a "FPGA" line placed before this one in the file
-					// would be taken for "FPGA_T" and "FPGA_FFT" as well.
 					if (IsEnabledByConfigLine("FPGA_T", updateCfg, true))
 					{
 						EnabledFirmwareTypes.Add(FirmwareType.ftFPGA_WS_T_II);
@@ -202,10 +200,7 @@ namespace UpdateWavescan.Firmware
 					{
 						try
 						{
-							// The whole line is lower-cased before the key is stripped off, so the
-							// path is used in lower case. That is harmless only on file systems
-							// that ignore case.
-							FileInfo extern_fftFile = new FileInfo(fft_path.ToLower().Replace("fft_file_path", "").Replace("=", "").Replace("\"", "").Trim());
+							FileInfo extern_fftFile = new FileInfo(fft_path.Substring("fft_file_path".Length).Replace("=", "").Replace("\"", "").Trim());
 							if (extern_fftFile.Exists)
 							{
 								FPGA fpga_fft;
@@ -245,7 +240,7 @@ namespace UpdateWavescan.Firmware
 			{
 				return defaulValue;
 			}
-			string enabled = (lines.FirstOrDefault(p => p.ToLower().StartsWith(itemName.ToLower())));
+			string enabled = (lines.FirstOrDefault(p => p.Split('=')[0].Trim().ToLower() == itemName.ToLower()));
 			if (enabled != null)
 			{
 				enabled = enabled.ToLower().Trim();
