@@ -97,6 +97,15 @@ namespace UpdateFirmware.Tests
             listed.Device.Send(Command(0x03));
             listed.Device.Read(out msg);
             Assert.Equal("4850", msg.GetString(0));
+
+            // Fewer bytes than asked for give a short count: the instrument answers RTS with ACK.
+            byte[] answer = new byte[2];
+            int received;
+            listed.Device._Open();
+            listed.Device.SendByte(ProtocolSic.RTS);
+            listed.Device._Read(answer, out received, false);
+            Assert.Equal(1, received);
+            Assert.Equal(ProtocolSic.ACK, answer[0]);
         }
 
         [Fact]

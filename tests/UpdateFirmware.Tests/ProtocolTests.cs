@@ -55,6 +55,7 @@ namespace UpdateFirmware.Tests
             Assert.Throws<ProtocolException>(() => msg.GetFloat(0));
             Assert.Throws<ProtocolException>(() => msg.GetString(7));
             Assert.Throws<ProtocolException>(() => new ProtocolMessage().ParseByteArray(new byte[] { 0xEE }));
+            Assert.True(new ProtocolMessage().IsEmpty);
         }
     
         /// <summary>
@@ -107,6 +108,7 @@ namespace UpdateFirmware.Tests
             new ProtocolSic().Read(good, out msg);
             Assert.Equal("48", msg.GetString(0));
             Assert.Equal(INSTRTYPE.wavescandual, good.Info.InstType);
+            Assert.Contains("2.5", good.Info.GetText2());
             Assert.Equal(new byte[] { ProtocolSic.ACK, ProtocolSic.ACK }, good.Sent);
 
             ScriptedDevice corrupt = new ScriptedDevice(SicAnswer(data, true));

@@ -181,8 +181,7 @@ namespace Common.Driver
                 Int32 bufferLen = buffer.Length;
 
                 // Polls every 20 ms. After ReadTimeout ms with no new data and no exception
-                // requested, rxDataLen keeps its last value, and a zero there ends the loop with a
-                // short count.
+                // requested, the loop ends with a short count.
                 while (bufferLen > 0)
                 {
                     System.Threading.Thread.Sleep(20);
@@ -191,6 +190,7 @@ namespace Common.Driver
                     {
                         if (doCreateTimeOutException)
                             ThrowExceptionOnError("DeviceCOM: Timeout Read");
+                        break;
                     }
                     else
                     {

@@ -56,6 +56,7 @@ namespace Common.Driver
 
 		public DeviceInfo()
 		{
+			this._name = "";
 			this.CatNr = "";
 			this.InstType = 0;
 			this.InstSubType = 0;

@@ -156,6 +156,7 @@ namespace Common.Driver
 							}
 							catch
 							{
+								cd.Close();
 							}
 						}
 					}

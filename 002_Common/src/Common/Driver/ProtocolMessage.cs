@@ -12,7 +12,7 @@ namespace Common.Driver
         #region Members
 
         private List<DataObject> _data = new List<DataObject>();
-        private List<byte> dataBytes;
+        private List<byte> dataBytes = new List<byte>();
 
         #endregion Members
 
@@ -27,6 +27,7 @@ namespace Common.Driver
         public void ParseByteArray(byte[] bytes)
         {
             SetRowData(bytes);
+            _data.Clear();
 
             if (bytes == null || bytes.Length == 0) return;
 
@@ -120,7 +121,7 @@ namespace Common.Driver
             if (dataBytes != null) dataBytes.Clear();
             else dataBytes = new List<byte>();
 
-            dataBytes.AddRange(bytes);
+            if (bytes != null) dataBytes.AddRange(bytes);
         }
 
 
