@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
 using Common.Driver;
 using UpdateMicroWavescan.MicroWaveScan;
 using Xunit;
@@ -11,6 +13,7 @@ namespace UpdateFirmware.Tests
     {
         private readonly List<string> messages = new List<string>();
         private Instrument.Instrument instrument;
+        private bool instrumentGone;
 
         public MicroWavescanTests()
         {
@@ -19,9 +22,9 @@ namespace UpdateFirmware.Tests
 
         /// <summary>
         /// Lists a micro wave-scan stand-in and updates it as the window does; the stand-in has
-        /// ended when it returns.
+        /// ended when it returns. With goneMidUpload the stand-in ends after the first block.
         /// </summary>
-        private MicroWavescan Update(byte kindOfProgram, byte firmwareLow, uint version)
+        private MicroWavescan Update(byte kindOfProgram, byte firmwareLow, uint version, bool goneMidUpload = false)
         {
             instrument = new Instrument.Instrument("COM3", "LORVENEX I", INSTRTYPE.microwavescan, 0, kindOfProgram, 1, firmwareLow, "micro wave-scan", "2345678", "4850", version);
             try
@@ -32,6 +35,14 @@ namespace UpdateFirmware.Tests
                 bool ended = false;
                 microWavescan.InfoChanged += messages.Add;
                 microWavescan.UpdateEnded += () => ended = true;
+                microWavescan.ProgressChanged += (kind, value) =>
+                {
+                    if (goneMidUpload && kind == 0 && value > 0 && !instrumentGone)
+                    {
+                        instrument.Dispose();
+                        instrumentGone = true;
+                    }
+                };
                 microWavescan.Startupdate();
                 Assert.True(ended);
                 return microWavescan;
@@ -39,7 +50,8 @@ namespace UpdateFirmware.Tests
             finally
             {
                 Communication.CloseAll();
-                instrument.Dispose();
+                if (!instrumentGone)
+                    instrument.Dispose();
             }
         }
 
@@ -56,6 +68,15 @@ namespace UpdateFirmware.Tests
             Assert.Equal(400, MicroFirmware.FirmwareFpga1.FirmwareBytes.Length);
             Assert.Equal(new byte[] { 0x80, 0x30 }, MicroFirmware.FirmwareFpga1.FirmwareBytes.Take(2).ToArray());
             Assert.Equal(new byte[] { 1, 14 }, MicroFirmware.FirmwareFpga2.FirmwareBytes.Take(2).ToArray());
+
+            // A record below the first one's address is appended.
+            var controller = new UpdateMicroWavescan.Firmware.Microcontroller();
+            string records = "S2060001000102F5\nS2060000000304F4\n";
+            Assert.Null(controller.LoadMicroFirmware(new MemoryStream(Encoding.ASCII.GetBytes(records))));
+            Assert.Null(controller.LoadFlasherFirmware(new MemoryStream(Encoding.ASCII.GetBytes(records))));
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 0, 0 }, controller.FirmwareBytes.Skip(8192).ToArray());
+            // A truncated image fails its load.
+            Assert.Throws<System.ArgumentException>(() => new UpdateMicroWavescan.Firmware.FPGA(new MemoryStream(new byte[] { 1, 2, 3 })));
         }
 
         [Fact]
@@ -107,6 +128,23 @@ namespace UpdateFirmware.Tests
             Assert.True(microWavescan.HasError);
             Assert.Contains("Can´t read instrument version.", messages);
             Assert.DoesNotContain(instrument.Log, line => line.StartsWith("F0 "));
+        }
+
+        [Fact]
+        public void AnInstrumentGoneDuringTheUploadOrNoControllerImageEndsWithAnError()
+        {
+            MicroWavescan microWavescan = Update(2, 4, 300, true);
+
+            Assert.True(microWavescan.HasError);
+            Assert.Contains("Communication error after 10 trials.", messages);
+            Assert.DoesNotContain("Flasher Programm is running", messages);
+
+            MicroFirmware.FirmwareMicroCont = new UpdateMicroWavescan.Firmware.Microcontroller();
+            messages.Clear();
+            instrumentGone = false;
+            microWavescan = Update(2, 4, 300);
+            Assert.True(microWavescan.HasError);
+            Assert.Equal(new[] { "Error: uC firmware is internal not loaded." }, messages);
         }
     }
 }

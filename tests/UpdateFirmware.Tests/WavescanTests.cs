@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Common.Driver;
 using UpdateWavescan;
 using UpdateWavescan.Firmware;
@@ -14,6 +15,7 @@ namespace UpdateFirmware.Tests
         private readonly List<string> messages = new List<string>();
         private readonly List<int> progress = new List<int>();
         private Instrument.Instrument instrument;
+        private bool instrumentGone;
 
         public WavescanTests()
         {
@@ -34,9 +36,10 @@ namespace UpdateFirmware.Tests
 
         /// <summary>
         /// Lists a wave-scan dual stand-in with this catalogue number and updates it as the window
-        /// does; the stand-in has ended when it returns.
+        /// does; the stand-in has ended when it returns. With goneMidUpload it ends after the
+        /// first block.
         /// </summary>
-        private Wavescan Update(string catNr)
+        private Wavescan Update(string catNr, bool goneMidUpload = false)
         {
             instrument = new Instrument.Instrument("COM3", "LORVENEX I", INSTRTYPE.wavescandual, 0, 2, 1, 4, "wave-scan dual", "7654321", catNr, 300);
             try
@@ -46,7 +49,15 @@ namespace UpdateFirmware.Tests
                 Wavescan wavescan = new Wavescan(Assert.Single(devices));
                 bool ended = false;
                 wavescan.InfoChanged += messages.Add;
-                wavescan.ProgressChanged += (kind, value) => progress.Add(kind);
+                wavescan.ProgressChanged += (kind, value) =>
+                {
+                    progress.Add(kind);
+                    if (goneMidUpload && kind == 0 && value > 0 && !instrumentGone)
+                    {
+                        instrument.Dispose();
+                        instrumentGone = true;
+                    }
+                };
                 wavescan.UpdateEnded += () => ended = true;
                 wavescan.Startupdate();
                 Assert.True(ended);
@@ -55,7 +66,8 @@ namespace UpdateFirmware.Tests
             finally
             {
                 Communication.CloseAll();
-                instrument.Dispose();
+                if (!instrumentGone)
+                    instrument.Dispose();
             }
         }
 
@@ -88,6 +100,17 @@ namespace UpdateFirmware.Tests
             byte[] fft = FirmwareModule.GetFirmwareBytesByType(FirmwareType.ftFPGA_WS_FFT);
             Assert.Equal(500, fft.Length);
             Assert.Equal(Swapped(1), fft[0]);
+
+            // A record below the first one's address is appended.
+            Microcontroller lowerRecord = new Microcontroller();
+            string records = "S2060001000102F5\nS2060000000304F4\n";
+            Assert.Null(lowerRecord.LoadMicroFirmware(new MemoryStream(Encoding.ASCII.GetBytes(records)), new MemoryStream()));
+            Assert.Null(lowerRecord.LoadFlasherFirmware(new MemoryStream(Encoding.ASCII.GetBytes(records))));
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 0, 0 }, lowerRecord.FirmwareBytes.Skip(8192).ToArray());
+            // An image that cannot be read fails its load.
+            MemoryStream closed = new MemoryStream();
+            closed.Close();
+            Assert.Throws<System.ArgumentException>(() => new FPGA(closed));
         }
 
         [Fact]
@@ -171,6 +194,22 @@ namespace UpdateFirmware.Tests
             wavescan.Startupdate();
             Communication.CloseAll();
             Assert.Contains(messages, text => text.Contains("Error"));
+        }
+
+        [Fact]
+        public void AnInstrumentGoneDuringTheUploadOrNoControllerImageIsReported()
+        {
+            File.WriteAllLines(paramFile, new[] { "FPGA=0" });
+            Assert.Null(FirmwareModule.LoadConfigFile());
+            Update("4840", true);
+
+            Assert.Contains("Communication error after 10 trials.", messages);
+            Assert.DoesNotContain("Flasher Programm is running", messages);
+
+            FirmwareModule.FirmwareMicroCont = new Microcontroller();
+            instrumentGone = false;
+            Assert.True(Update("4840").HasError);
+            Assert.Contains("Error: uC firmware is internal not loaded.", messages);
         }
     }
 }

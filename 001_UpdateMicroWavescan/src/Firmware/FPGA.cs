@@ -58,8 +58,10 @@ namespace UpdateMicroWavescan.Firmware
 			}
 			catch
 			{
-				// On a read error FirmwareBytes will throw, because the stream is null.
+				// A read error leaves the stream null and is passed on, so the load fails.
 				FirmwareFPGA = null;
+				stream.Close();
+				throw;
 			}
 			stream.Close();
 		}

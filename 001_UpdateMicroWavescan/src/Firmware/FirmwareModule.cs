@@ -57,10 +57,9 @@ namespace UpdateMicroWavescan.Firmware
 			try
 			{
 				microcontroller = new Microcontroller( );
-                // The string results of these loads are not checked; a failure leaves IsLoaded
-                // false.
-                microcontroller.LoadMicroFirmware(microStream);
-                microcontroller.LoadFlasherFirmware(flasherStream);
+                string error = microcontroller.LoadMicroFirmware(microStream) ?? microcontroller.LoadFlasherFirmware(flasherStream);
+                if (error != null)
+                    return error;
 			}
 			catch (Exception e)
 			{

@@ -76,7 +76,7 @@ namespace UpdateMicroWavescan.Firmware
                             }
                             // Only gaps going forward are filled. A record at a lower address is
                             // appended where the stream ends.
-                            if ((ulong)firmware.Length < (address - fistAddress))
+                            if (firmware.Length < (long)address - fistAddress)
                             {
                                 long countZeros = (address - fistAddress) - firmware.Length;
                                 for (int j = 0; j < countZeros; j++)

@@ -478,7 +478,9 @@ namespace UpdateMicroWavescan.MicroWaveScan
                     {
                         try
                         {
-                            Communication.SendRs232Data(this.Id, addressCommand, dataCommand);
+                            string error = Communication.SendRs232Data(this.Id, addressCommand, dataCommand);
+                            if (error != null)
+                                throw new ProtocolException(error);
                             trials = 0;
                         }
                         catch (System.Exception ex)
@@ -491,6 +493,8 @@ namespace UpdateMicroWavescan.MicroWaveScan
                             {
                                 this.InfoText = "Communication error after 10 trials.";
                                 this.HasError = true;
+                                Communication.SetSystemCommand(this.Id, false);
+                                Communication.StopRs232(this.Id, true);
                                 return false;
                             }
                         }
@@ -512,9 +516,8 @@ namespace UpdateMicroWavescan.MicroWaveScan
             {
                 this.InfoText = ex.Message;
                 this.HasError = true;
+                return false;
             }
-            // Returns true even when an exception was caught above, so HasError is the only
-            // failure signal in that case.
             this.StatusText = null;
             return true;
         }
@@ -577,7 +580,10 @@ namespace UpdateMicroWavescan.MicroWaveScan
                     this.DownloadFPGAProgramm(FirmwareModule.FirmwareFpga2.FirmwareBytes, (byte)2);
             }
             else
+            {
                 this.InfoText = "Error: uC firmware is internal not loaded.";
+                this.HasError = true;
+            }
             this.StatusText = "Finished";
             MethodInvoker updateEnded = this.UpdateEnded;
             if (updateEnded == null)

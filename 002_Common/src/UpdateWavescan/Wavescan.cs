@@ -472,13 +472,15 @@ namespace UpdateWavescan
           {
             try
             {
-              Communication.SendRs232Data(this.Id, cmd, dataCmd);
+              string retVal = Communication.SendRs232Data(this.Id, cmd, dataCmd);
+              if (retVal != null)
+                throw new ProtocolException(retVal);
               retry = 0;
             }
             catch (Exception ex)
             {
               // Each failed block sends the restart command and retries the same block. The upload
-              // gives up after 10 failures on that block, leaving serial mode as it is.
+              // gives up after 10 failures on that block and ends serial mode.
               retry--;
               Communication.SendCommand(this.Id, cmdRestart);
               InfoText = ex.Message;
@@ -486,6 +488,8 @@ namespace UpdateWavescan
               if (retry == 0)
               {
                 InfoText = "Communication error after 10 trials.";
+                Communication.SetSystemCommand(this.Id, false);
+                Communication.StopRs232(this.Id, false);
                 return false;
               }
             }
@@ -511,10 +515,10 @@ namespace UpdateWavescan
       {
         InfoText = ex.Message;
         HasError = true;
+        return false;
       }
       StatusText = null;
-      // Returns true even if an exception was caught. Callers only get false when the retry limit
-      // is reached, and otherwise must check HasError.
+      // False has been returned above when the retry limit was reached or an exception was caught.
       return true;
     }
 
@@ -560,6 +564,7 @@ namespace UpdateWavescan
 				else
 				{
           InfoText = "Error: uC firmware is internal not loaded.";
+          HasError = true;
 				}
 			}
 

@@ -69,9 +69,10 @@ namespace UpdateWavescan.Firmware
 			}
 			catch (Exception)
 			{
-				// Any other read error leaves the content null, and FirmwareBytes will then throw
-				// on first use.
+				// Any other read error leaves the content null and is passed on, so the load fails.
 				bitFileContent = null;
+				stream.Close();
+				throw;
 			}
 
 			stream.Close();
@@ -105,6 +106,7 @@ namespace UpdateWavescan.Firmware
 			{
 				if (FirmwareFPGA == null)
 				{
+					bitFileContent.Position = 0;
 					FirmwareFPGA = new MemoryStream ();
 					if (!AssemblyName.Contains("FPGA_FFT_"))
 					{
@@ -117,7 +119,6 @@ namespace UpdateWavescan.Firmware
 							FirmwareFPGA.WriteByte (b);
 						}
 					}
-					bitFileContent.Position = 0;
 
 					FirmwareFPGA.Write (bitFileContent.ToArray (), 0, (int)bitFileContent.Length);
 				}

@@ -130,8 +130,9 @@ namespace UpdateWavescan.Firmware
 			try
 			{
 				microcontroller = new Microcontroller();
-				microcontroller.LoadMicroFirmware(stream, stream3);
-				microcontroller.LoadFlasherFirmware (stream2);
+				string error = microcontroller.LoadMicroFirmware(stream, stream3) ?? microcontroller.LoadFlasherFirmware (stream2);
+				if (error != null)
+					return error;
 				microcontroller.AssemblyName = UcDll + " " + microcontroller.GetVersion();
 			}
 			catch (Exception ex)

@@ -62,8 +62,9 @@ namespace UpdateWavescan.Firmware
                                 firstAddrRead = false;
                             }
                             // Gaps between records are zero-filled so a byte's offset in the
-                            // buffer always equals its address minus the first record's address.
-                            if (firmware.Length < (address - firstAddress))
+                            // buffer equals its address minus the first record's address; a record
+                            // below the first record's address is appended where the image ends.
+                            if (firmware.Length < (long)address - firstAddress)
                             {
                                 long lenToCond = (address - firstAddress) - firmware.Length;
                                 for (int i = 0; i < lenToCond; i++) firmware.WriteByte(0);
