@@ -8,10 +8,10 @@ top=$(cd "$(dirname "$0")/.." && pwd)
 program=${1:-UpdateWavescan}
 case "$program" in
   UpdateWavescan)
-    dir="$top/002_Common/src/UpdateWavescan/bin/Debug"
+    dir="$top/src/UpdateWavescan/bin/Debug"
     instrument=(COM3 "LORVENEX I" wavescandual 0 2 1 4 "wave-scan dual" 1234567 4840 300) ;;
   UpdateMicroWavescan)
-    dir="$top/001_UpdateMicroWavescan/src/bin/Debug"
+    dir="$top/src/UpdateMicroWavescan/bin/Debug"
     instrument=(COM3 "LORVENEX I" microwavescan 0 2 1 4 "micro wave-scan" 7654321 4850 300) ;;
   *)
     echo "Usage: $0 UpdateWavescan|UpdateMicroWavescan [stand-in arguments]" >&2
