@@ -266,8 +266,8 @@ namespace Common.Driver
                     Communication.SetBaudrate(devId, 115200);
                     ProtocolCommand cmd = new ProtocolCommand();
                     cmd.WriteByte((isMicroWavescan) ? (byte)0xF0 : (byte)0xE0);
-                    cmd.WriteByte((byte)0x71);
-                    cmd.WriteByte((byte)0x01);
+                    cmd.WriteByte(0x71);
+                    cmd.WriteByte(0x01);
                     result = Communication.SendCommand(devId, cmd);
                 }
                 else
@@ -294,8 +294,8 @@ namespace Common.Driver
                 {
                     ProtocolCommand cmd = new ProtocolCommand();
                     cmd.WriteByte((isMicroWavescan) ? (byte)0xF0 : (byte)0xE0);
-                    cmd.WriteByte((byte)0x71);
-                    cmd.WriteByte((byte)0x00);
+                    cmd.WriteByte(0x71);
+                    cmd.WriteByte(0x00);
                     // Stopping goes through the framed RS232 handshake path, not plain
                     // SendCommand.
                     result = Communication.SendRs232Data(devId, cmd, null);

@@ -67,7 +67,6 @@ namespace Common.Driver
 
         public void BaudRateByDescription()
         {
-            String desc = ToString();
             if (GetDescription() == "µGloss")
             {
                 _baudRate = 38400;
@@ -316,7 +315,7 @@ namespace Common.Driver
                 if ((DateTime.Now - dtStart).TotalMilliseconds > timeOut)
                 {
                     if (inCount == 0)
-                        ThrowExceptionOnError("WaitForData", 200);
+                        ThrowExceptionOnError("WaitForData", DeviceError.ICE_TIMEOUT);
                 }
             }
             while (inCount <= 0);
@@ -429,11 +428,11 @@ namespace Common.Driver
                 SetTimeOut(1000);
                 // Handshake: send 0x04 and expect 0x06 before the packet goes out. WaitForData
                 // throws if nothing arrives within 2000 ms.
-                SendByte(0x04);
+                SendByte(ProtocolSic.RTS);
                 WaitForData(2000);
                 byte result = 0;
 
-                if (Readbyte(out result) && result == 0x06)
+                if (Readbyte(out result) && result == ProtocolSic.ACK)
                 {
                     if (_Send(packet.ToArray()) == packet.Length)
                     {
@@ -455,7 +454,7 @@ namespace Common.Driver
                 }
                 // A reply other than 0x06, or no reply byte at all, ends here with "got no ACK".
                 // The packet has not been sent in that case.
-                if (result != 0x06)
+                if (result != ProtocolSic.ACK)
                 {
                     throw new ProtocolException("_SendData: got no ACK");
                 }
@@ -549,7 +548,7 @@ namespace Common.Driver
             if (device != null)
                 return 0;
             else
-                return 1002;
+                return DeviceError.ICE_FT_DEVICE_NOT_FOUND;
         }
 
         public void SetUscData(ProtocolMessage pUscData)

@@ -88,135 +88,133 @@ namespace Common.Driver
 			this.ErrorNumber = errorNumber;
 			switch (this.ErrorNumber)
 			{
-				case 1001:
+				case ICE_FT_INVALID_HANDLE:
 					detail = "Invalid Handle...";
 					break;
-				case 1002:
+				case ICE_FT_DEVICE_NOT_FOUND:
 					detail = "Device Not Found....";
 					break;
-				case 1003:
+				case ICE_FT_DEVICE_NOT_OPENED:
 					detail = "Device Not Opened...";
 					break;
-				case 1004:
+				case ICE_FT_IO_ERROR:
 					detail = "General IO Error...";
 					break;
-				case 1005:
+				case ICE_FT_INSUFFICIENT_RESOURCES:
 					detail = "Insufficient Resources...";
 					break;
-				case 1006:
+				case ICE_FT_INVALID_PARAMETER:
 					detail = "Invalid Parameter ...";
 					break;
-				case 1007:
+				case ICE_FT_INVALID_BAUD_RATE:
 					detail = "Invalid baud rate ...";
 					break;
-				case 1008:
+				case ICE_FT_DEVICE_NOT_OPENED_FOR_ERASE:
 					detail = "Device not opened for erase ...";
 					break;
-				case 1009:
+				case ICE_FT_DEVICE_NOT_OPENED_FOR_WRITE:
 					detail = "Device not opened for write ...";
 					break;
-				case 1010:
+				case ICE_FT_FAILED_TO_WRITE_DEVICE:
 					detail = "Failed to write device ...";
 					break;
-				case 1011:
+				case ICE_FT_EEPROM_READ_FAILED:
 					detail = "EEPROM read failed ...";
 					break;
-				case 1012:
+				case ICE_FT_EEPROM_WRITE_FAILED:
 					detail = "EEPROM write failed ...";
 					break;
-				case 1013:
+				case ICE_FT_EEPROM_ERASE_FAILED:
 					detail = "EEPROM erase failed ...";
 					break;
-				case 1014:
+				case ICE_FT_EEPROM_NOT_PRESENT:
 					detail = "EEPROM not present ...";
 					break;
-				case 1015:
+				case ICE_FT_EEPROM_NOT_PROGRAMMED:
 					detail = "EEPROM not programmed...";
 					break;
-				case 1016:
+				case ICE_FT_INVALID_ARGS:
 					detail = "Invalid args ...";
 					break;
-				case 1017:
+				case ICE_FT_OTHER_ERROR:
 					detail = "Other error..";
 					break;
-				case 200:
+				case ICE_TIMEOUT:
 					detail = "Timeout ...";
 					break;
-				case 513:
+				case ICE_TIMEOUT_WRITE:
 					detail = "Timeout ...";
 					break;
-				case 2051:
+				case ICE_NO_LIB_LOAD_FTDI:
 					detail = "Cannot load library ftd2xx.dll";
 					break;
-				case 202:
+				case ICE_INVALID_LENGTH:
 					detail = "Invalid length ...";
 					break;
-				case 301:
+				case ICE_Inst_ErrCmdNot:
 					detail = "Invalid command (not allowed)";
 					break;
-				case 302:
+				case ICE_Inst_ErrParameter:
 					detail = "Command not implemented";
 					break;
-				case 303:
+				case ICE_Inst_ErrCmdInvalid:
 					detail = "Command parameter invalid";
 					break;
-				case 304:
+				case ICE_Inst_ErrCRC:
 					detail = "CRC checksum error";
 					break;
-				case 310:
+				case ICE_Inst_ErrKennung:
 					detail = "Wrong ID";
 					break;
-				case 257:
+				case ICE_COMOPEN:
 					detail = "Cannot open port";
 					break;
-				case 258:
+				case ICE_NOINSTR:
 					detail = "No instruments have been detected";
 					break;
-				case 515:
+				case ICE_SIC_NAK:
 					detail = "Received a NegativeACKnowledge";
 					break;
-				case 769:
+				case ICE_SIC_NO_RTS:
 					detail = "Didn't receive an expected RTS";
 					break;
-				case 770:
+				case ICE_SIC_NO_SOH:
 					detail = "Didn't receive an expected SOH";
 					break;
-				case 771:
+				case ICE_SIC_NO_STX:
 					detail = "Didn't receive an expected STX";
 					break;
-				case 773:
+				case ICE_CRC:
 					detail = "CRC checksum error";
 					break;
-				case 204:
+				case ICE_WRONG_INST:
 					detail = "Wrong instrument is attached";
 					break;
-				case 300:
+				case ICE_WRONG_PROTOCOL:
 					detail = "Wrong protocol";
 					break;
-				case 2052:
+				case ICE_FILE_NOT_FOUND:
 					detail = "File not found";
 					break;
-				case 2053:
+				case ICE_WRONG_FILE:
 					detail = "Wrong file";
 					break;
-				case 2054:
+				case ICE_PATH_NOT_FOUND:
 					detail = "Path not found";
 					break;
-				case 2055:
+				case ICE_WRONG_FILE_VERSION:
 					detail = "Wrong file version";
 					break;
-				case 2056:
+				case ICE_UNSUPPORTED_CPU_ARCHITECTURE:
 					detail = "Unsupported CPU architecture";
 					break;
 			}
 
 			// A code of 0 yields errText alone. Otherwise the number appears in decimal and hex,
 			// e.g. 258 gives "... Error number: 258  (102)  No instruments have been detected".
-			string msg = this.ErrorNumber == 0
+			this.ErrorMessage = this.ErrorNumber == 0
 				? errText
-				: string.Format("{0} - Error number: {1}  ("
-												+ "{2:X})  {3}", errText, errorNumber, errorNumber, detail);
-			this.ErrorMessage = msg;
+				: string.Format("{0} - Error number: {1}  ({2:X})  {3}", errText, errorNumber, errorNumber, detail);
 		}
 	}
 }

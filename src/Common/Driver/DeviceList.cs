@@ -101,24 +101,24 @@ namespace Common.Driver
 			{
 				try
 				{
-					RegistryKey mykey = Registry.LocalMachine.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM", RegistryKeyPermissionCheck.ReadSubTree);
-					if (mykey != null)
+					RegistryKey key = Registry.LocalMachine.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM", RegistryKeyPermissionCheck.ReadSubTree);
+					if (key != null)
 					{
-						foreach (string name in mykey.GetValueNames())
+						foreach (string name in key.GetValueNames())
 						{
-							string valu = (string)mykey.GetValue(name, string.Empty);
-							if (string.IsNullOrEmpty(valu) == false)
+							string value = (string)key.GetValue(name, string.Empty);
+							if (string.IsNullOrEmpty(value) == false)
 							{
 								// Registry values look like "COMn"; a value that is not a number
 								// after "COM" is removed throws, and the catch leaves the registry
 								// marked unread.
-								int comportNr = Convert.ToInt32(valu.Replace("COM", ""));
+								int comportNr = Convert.ToInt32(value.Replace("COM", ""));
 								if (comportNr > 0)
 								{
 									Device dev = null;
 									if (!deviceList.ContainsKey(comportNr))
 									{
-										dev = new ComDevice(valu, 9600);
+										dev = new ComDevice(value, 9600);
 										deviceList.Add(comportNr, dev);
 									}
 									else
@@ -130,7 +130,7 @@ namespace Common.Driver
 							}
 						}
 						registryReadOk = true;
-						mykey.Close();
+						key.Close();
 					}
 				}
 				catch
@@ -191,7 +191,7 @@ namespace Common.Driver
 		{
 			// The two probes: an 8-byte packet for ports with no default protocol, and a single
 			// byte 4 repeated while the port answers.
-			byte[] byARAcq1 = new byte[]
+			byte[] probeBytes = new byte[]
 			{
 				4,
 				0,
@@ -203,9 +203,9 @@ namespace Common.Driver
 				6
 			};
 			ProtocolCommand packetOthers = new ProtocolCommand();
-			packetOthers.WriteBytes(byARAcq1, 8);
+			packetOthers.WriteBytes(probeBytes, 8);
 			ProtocolCommand packetProbe_ENQ = new ProtocolCommand();
-			packetProbe_ENQ.WriteByte(4);
+			packetProbe_ENQ.WriteByte(ProtocolSic.RTS);
 			try
 			{
 				int i = this.deviceList.Count;
@@ -272,7 +272,7 @@ namespace Common.Driver
 						if (searchError is DeviceError)
 						{
 							int errorNumber = (searchError as DeviceError).ErrorNumber;
-							if (errorNumber == 1002 || errorNumber == 1003)
+							if (errorNumber == DeviceError.ICE_FT_DEVICE_NOT_FOUND || errorNumber == DeviceError.ICE_FT_DEVICE_NOT_OPENED)
 							{
 								dev.SetExistsOnPC(false);
 							}
@@ -329,33 +329,32 @@ namespace Common.Driver
 						if (dev.GetProtocol() == null && dev.CountRX() > 0)
 						{
 							List<byte> list = new List<byte>();
-							byte[] array;
-							int readed;
+							byte[] chunk;
+							int bytesRead;
 							do
 							{
-								readed = 0;
+								bytesRead = 0;
 								int cntRX = dev.CountRX();
 								if (cntRX > 0)
 								{
-									array = new byte[cntRX];
-									dev._Read(array, out readed, true);
-									list.AddRange(array);
+									chunk = new byte[cntRX];
+									dev._Read(chunk, out bytesRead, true);
+									list.AddRange(chunk);
 								}
 							}
-							while (readed > 0);
+							while (bytesRead > 0);
 							int count = list.Count;
-							int num = 0;
-							byte firstByte = list[num++];
-							// A first byte of 21, 15 or 6 selects ProtocolSic. A 0 first byte is
-							// checked again by sending byte 4, waiting 50 ms and reading one more
+							byte firstByte = list[0];
+							// A first byte of NAK, 15 or ACK selects ProtocolSic. A 0 first byte is
+							// checked again by sending RTS, waiting 50 ms and reading one more
 							// byte.
-							if (firstByte == 21 || firstByte == 15 || firstByte == 6 || firstByte == 0)
+							if (firstByte == ProtocolSic.NAK || firstByte == 15 || firstByte == ProtocolSic.ACK || firstByte == 0)
 							{
 								if (firstByte == 0)
 								{
 									dev._Send(new byte[]
 									{
-										4
+										ProtocolSic.RTS
 									});
 									Thread.Sleep(50);
 									if (dev.CountRX() > 0)
@@ -366,7 +365,7 @@ namespace Common.Driver
 										}
 									}
 								}
-								if (firstByte == 21 || firstByte == 15 || firstByte == 6)
+								if (firstByte == ProtocolSic.NAK || firstByte == 15 || firstByte == ProtocolSic.ACK)
 								{
 									dev.SetProtocol(new ProtocolSic());
 								}
@@ -376,20 +375,20 @@ namespace Common.Driver
 							// over length+2 bytes to select ProtocolMac.
 							if (dev.GetProtocol() == null && count >= 12)
 							{
-								byte[] array2 = list.ToArray();
-								num = 0;
-								uint length = ProtocolBitConverter.ToUInt32(array2, num);
-								num += 4;
-								ushort CompleteBlockCount = ProtocolBitConverter.ToUInt16(array2, num);
-								num += 2;
-								uint magicNumber = ProtocolBitConverter.ToUInt32(array2, num);
+								byte[] reply = list.ToArray();
+								int pos = 0;
+								uint length = ProtocolBitConverter.ToUInt32(reply, pos);
+								pos += 4;
+								ushort CompleteBlockCount = ProtocolBitConverter.ToUInt16(reply, pos);
+								pos += 2;
+								uint magicNumber = ProtocolBitConverter.ToUInt32(reply, pos);
 								uint CRC = 0u;
 								uint calcCRC = 0u;
-								if (array2.Length >= length + 4)
+								if (reply.Length >= length + 4)
 								{
-									num = (int)length + 2;
-									CRC = (uint)ProtocolBitConverter.ToUInt16(array2, num);
-									calcCRC = (uint)ProtocolBase.calc_CRC_16(array2, (int)length + 2, calcCRC);
+									pos = (int)length + 2;
+									CRC = ProtocolBitConverter.ToUInt16(reply, pos);
+									calcCRC = ProtocolBase.calc_CRC_16(reply, (int)length + 2, calcCRC);
 								}
 								else
 								{
@@ -418,7 +417,6 @@ namespace Common.Driver
 
 				for (int index = 0; index < searchDeviceList.Count; index++)
 				{
-					int count = searchDeviceList.Count;
 					Device dev = searchDeviceList[index];
 					try
 					{
@@ -481,8 +479,7 @@ namespace Common.Driver
 			List<DeviceInfo> list = new List<DeviceInfo>();
 			list.AddRange(from p in this.deviceList.Values
 						  where p.GetExistsOnPC() && p.HasInstrument()
-						  select p into x
-						  select x.Info);
+						  select p.Info);
 			return list;
 		}
 

@@ -29,7 +29,7 @@ namespace Common.Driver
 
 		public static List<UsbDevice> LoadDevices()
 		{
-			List<UsbDevice> lista = new List<UsbDevice>();
+			List<UsbDevice> list = new List<UsbDevice>();
 			try
 			{
                 if (dll == null)
@@ -39,27 +39,27 @@ namespace Common.Driver
 				if (dll != null)
 				{
 					// No more than 20 adapters are examined.
-					FTDI.FT_DEVICE_INFO_NODE[] asdf = new FTDI.FT_DEVICE_INFO_NODE[20];
-					if (dll.GetDeviceList(asdf) == FTDI.FT_STATUS.FT_OK)
+					FTDI.FT_DEVICE_INFO_NODE[] nodes = new FTDI.FT_DEVICE_INFO_NODE[20];
+					if (dll.GetDeviceList(nodes) == FTDI.FT_STATUS.FT_OK)
 					{
 						uint i;
-						for (i = 0u; i < asdf.Length; i += 1u)
+						for (i = 0u; i < nodes.Length; i += 1u)
 						{
-							FTDI.FT_DEVICE_INFO_NODE ftdideviceinfonode = asdf[(int)i];
-							if (ftdideviceinfonode != null)
+							FTDI.FT_DEVICE_INFO_NODE node = nodes[i];
+							if (node != null)
 							{
 								// Each adapter is opened only long enough to read its COM port
 								// name and then closed again; adapters that fail to open are
 								// skipped.
 								if (dll.OpenByIndex(i) == FTDI.FT_STATUS.FT_OK)
 								{
-									string s;
-									if (dll.GetCOMPort(out s) == FTDI.FT_STATUS.FT_OK)
+									string comPort;
+									if (dll.GetCOMPort(out comPort) == FTDI.FT_STATUS.FT_OK)
 									{
-										UsbDevice item = new UsbDevice(ftdideviceinfonode);
+										UsbDevice item = new UsbDevice(node);
 										item.SetExistsOnPC(true);
-										item.SetPortConnected(new ComDevice(s));
-										lista.Add(item);
+										item.SetPortConnected(new ComDevice(comPort));
+										list.Add(item);
 									}
 									dll.Close();
 								}
@@ -71,7 +71,7 @@ namespace Common.Driver
 			catch
 			{
 			}
-			return lista;
+			return list;
 		}
 	}
 }

@@ -48,37 +48,37 @@ namespace Common.Driver
                         pos++;
                         break;
                     case DataObject.DataObjectType.UBYTE_Type:
-                        dataObject = new DataObject((byte)bytes[pos]);
+                        dataObject = new DataObject(bytes[pos]);
                         pos++;
                         break;
 
                     case DataObject.DataObjectType.SHORT_Type:
-                        dataObject = new DataObject(ProtocolBitConverter.ToInt16(bytes.ToArray(), pos));
+                        dataObject = new DataObject(ProtocolBitConverter.ToInt16(bytes, pos));
                         pos = pos + 2;
                         break;
 
                     case DataObject.DataObjectType.USHORT_Type:
-                        dataObject = new DataObject(ProtocolBitConverter.ToUInt16(bytes.ToArray(), pos));
+                        dataObject = new DataObject(ProtocolBitConverter.ToUInt16(bytes, pos));
                         pos = pos + 2;
                         break;
 
                     case DataObject.DataObjectType.INT_Type:
-                        dataObject = new DataObject(ProtocolBitConverter.ToInt32(bytes.ToArray(), pos));
+                        dataObject = new DataObject(ProtocolBitConverter.ToInt32(bytes, pos));
                         pos = pos + 4;
                         break;
 
                     case DataObject.DataObjectType.UINT_Type:
-                        dataObject = new DataObject(ProtocolBitConverter.ToUInt32(bytes.ToArray(), pos));
+                        dataObject = new DataObject(ProtocolBitConverter.ToUInt32(bytes, pos));
                         pos = pos + 4;
                         break;
 
                     case DataObject.DataObjectType.FLOAT_Type:
-                        dataObject = new DataObject(ProtocolBitConverter.ToFloat(bytes.ToArray(), pos));
+                        dataObject = new DataObject(ProtocolBitConverter.ToFloat(bytes, pos));
                         pos = pos + 4;
                         break;
 
                     case DataObject.DataObjectType.DOUBLE_Type:
-                        dataObject = new DataObject(ProtocolBitConverter.ToDouble(bytes.ToArray(), pos));
+                        dataObject = new DataObject(ProtocolBitConverter.ToDouble(bytes, pos));
                         pos = pos + 8;
                         break;
 
@@ -239,7 +239,7 @@ namespace Common.Driver
             switch (item.ObjectType)
             {
                 case DataObject.DataObjectType.UBYTE_Type:
-                    o = (ushort)item.GetUByte();
+                    o = item.GetUByte();
                     break;
 
                 case DataObject.DataObjectType.USHORT_Type:

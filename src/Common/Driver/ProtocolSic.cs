@@ -54,7 +54,6 @@ namespace Common.Driver
 
         public override void ReadInfo(Device pDevice)
         {
-            List<byte> readData = new List<byte>();
             int retries;
             bool lastBaudrateFixRate = pDevice.FixBaudRate;
 
@@ -84,10 +83,10 @@ namespace Common.Driver
                     SystemCommand = true;
 
                     ProtocolCommand sendProtocolCommand = new ProtocolCommand();
-                    ProtocolMessage recievedData;
+                    ProtocolMessage receivedData;
                     sendProtocolCommand.WriteByte(0);
                     sendProtocolCommand.WriteByte(0);
-                    pDevice.SendRead(sendProtocolCommand, out recievedData, 4);
+                    pDevice.SendRead(sendProtocolCommand, out receivedData, 4);
 
                     SystemCommand = false;
 
@@ -107,18 +106,18 @@ namespace Common.Driver
                     }
                     else if ((pDevice.Info.InstType > INSTRTYPE.cloudrunner) && (pDevice.Info.InstType != INSTRTYPE.acquire_2) && (pDevice.Info.InstType != INSTRTYPE.acquire_Standard))
                     {
-                        ProtocolMessage recievedNewData;
-                        pDevice.SendRead(sendProtocolCommand, out recievedNewData, 4);
+                        ProtocolMessage receivedNewData;
+                        pDevice.SendRead(sendProtocolCommand, out receivedNewData, 4);
                         int index = 0;
 
-                        pDevice.Info.Name = recievedNewData.GetString(index++);
-                        pDevice.Info.SerialNr = recievedNewData.GetString(index++);
-                        pDevice.Info.CatNr = recievedNewData.GetString(index++);
-                        pDevice.Info.InstType = recievedNewData.GetUByte(index++);
-                        pDevice.Info.InstSubType = recievedNewData.GetUByte(index++);
+                        pDevice.Info.Name = receivedNewData.GetString(index++);
+                        pDevice.Info.SerialNr = receivedNewData.GetString(index++);
+                        pDevice.Info.CatNr = receivedNewData.GetString(index++);
+                        pDevice.Info.InstType = receivedNewData.GetUByte(index++);
+                        pDevice.Info.InstSubType = receivedNewData.GetUByte(index++);
 
-                        pDevice.Info.BootloaderVersion = recievedNewData.GetString(index++);
-                        pDevice.Info.FirmwareVersion = recievedNewData.GetString(index++);
+                        pDevice.Info.BootloaderVersion = receivedNewData.GetString(index++);
+                        pDevice.Info.FirmwareVersion = receivedNewData.GetString(index++);
 
                     }
                     else
@@ -321,15 +320,11 @@ namespace Common.Driver
             {
                 SystemCommand = false;
                 pDevice.FixBaudRate = lastBaudrateFixRate;
-                // clean data on exception
-                readData.Clear();
                 throw;
             }
 
             SystemCommand = false;
             pDevice.FixBaudRate = lastBaudrateFixRate;
-
-            readData.Clear();
         }
 
 
@@ -499,7 +494,7 @@ namespace Common.Driver
 
 
 
-        private void Synchronize(Device pDevice, int timeoutSyncronize, bool waitForAck)
+        private void Synchronize(Device pDevice, int timeout, bool waitForAck)
         {
             pDevice.SetTimeOut(pDevice.GetBaudRate() == 9600 ? 150 : 100);
             pDevice.ClearBuffer();
@@ -511,7 +506,7 @@ namespace Common.Driver
             while (!success)
             {
                 // handle timeout
-                if ((DateTime.Now - startTime).TotalMilliseconds > timeoutSyncronize)
+                if ((DateTime.Now - startTime).TotalMilliseconds > timeout)
                 {
                     pDevice.ThrowExceptionOnError("Synchronize", DriverErrors.errorRet);
                 }
@@ -519,7 +514,7 @@ namespace Common.Driver
                 pDevice.SendByte(RTS);
                 try
                 {
-                    pDevice.WaitForData(timeoutSyncronize / 4 + 1);
+                    pDevice.WaitForData(timeout / 4 + 1);
                     content = 0;
                     int numRead;
                     byte[] data = new byte[1];
@@ -533,7 +528,7 @@ namespace Common.Driver
                 {
                     content = 0;
                 }
-                if (waitForAck) success = (content == 0x06);
+                if (waitForAck) success = (content == ACK);
                 else success = (content > 0);
             }
         }
@@ -580,13 +575,13 @@ namespace Common.Driver
         public override void _Send(Device pDevice, byte[] databytes)
         {
 
-            int length_ = databytes.Length; // size of requested object
+            int length = databytes.Length; // size of requested object
 
             pDevice.ClearBuffer(); // clean buffer
             byte[] sicData = new byte[MAX_SICLEN]; // byte array to store the data
             uint crc;
 
-            int bytesToSend = length_;
+            int bytesToSend = length;
             bool addFrameType = !SystemCommand;
 
             if (addFrameType)
@@ -644,15 +639,15 @@ namespace Common.Driver
                         // calculate package length
                         if (bytesToSend > 255)
                         {
-                            length_ = 255;
+                            length = 255;
                         }
                         else
                         {
-                            length_ = bytesToSend;
+                            length = bytesToSend;
                         }
 
                         // store length and packets in array (low byte)
-                        sicData[SH_DATALEN] = (byte)(length_ & 0xFF);
+                        sicData[SH_DATALEN] = (byte)(length & 0xFF);
                         sicData[SH_BLSEQLOW] = (byte)(packets & 0xFF);
 
                         // High byte of Packag
@@ -662,21 +657,21 @@ namespace Common.Driver
                         {
                             // frame type BYTE | length of frame in WORD (not this counted), total bytes to send
                             sicData[SH_DATA] = 0x40;
-                            Buffer.BlockCopy(databytes, bytesSend, sicData, SH_DATA + 1, length_ - 1);
+                            Buffer.BlockCopy(databytes, bytesSend, sicData, SH_DATA + 1, length - 1);
                         }
                         else
                         {
-                            Buffer.BlockCopy(databytes, bytesSend, sicData, SH_DATA, length_);
+                            Buffer.BlockCopy(databytes, bytesSend, sicData, SH_DATA, length);
                         }
                         // calc CRC over header and data
                         crc = ComputeCRCCCITT(sicData, SH_DSTINSTR, SH_DUMMYHIG, 0);
-                        crc = ComputeCRCCCITT(sicData, SH_DATA, length_, crc);
+                        crc = ComputeCRCCCITT(sicData, SH_DATA, length, crc);
 
-                        int Pos = SH_DATA + length_;
+                        int pos = SH_DATA + length;
 
                         // store CRC behind the data (high byte first)
-                        sicData[Pos++] = (byte)((crc >> BITSHIFT8BIT) & 0xFF);
-                        sicData[Pos] = (byte)(crc & 0xFF);
+                        sicData[pos++] = (byte)((crc >> BITSHIFT8BIT) & 0xFF);
+                        sicData[pos] = (byte)(crc & 0xFF);
 
                         // clean buffer, wait for ACK
                         pDevice.ClearBuffer();
@@ -686,11 +681,11 @@ namespace Common.Driver
                         pDevice.ClearBuffer();
 
                         // transmit
-                        byte[] _data = new byte[SH_SIC_BYTES + length_];
+                        byte[] frame = new byte[SH_SIC_BYTES + length];
 
-                        Buffer.BlockCopy(sicData, 0, _data, 0, _data.Length);
+                        Buffer.BlockCopy(sicData, 0, frame, 0, frame.Length);
 
-                        pDevice._Send(_data);
+                        pDevice._Send(frame);
 
                         // waiting for Response
                         byte rsp = 0;
@@ -719,14 +714,14 @@ namespace Common.Driver
                         if (addFrameType)
                         {
                             addFrameType = false;
-                            bytesSend = bytesSend + length_ - 1;
+                            bytesSend = bytesSend + length - 1;
                         }
                         else
                         {
-                            bytesSend = bytesSend + length_;
+                            bytesSend = bytesSend + length;
                         }
 
-                        bytesToSend = bytesToSend - length_; // bytes still to send
+                        bytesToSend = bytesToSend - length; // bytes still to send
 
                         begin = -1;
 
@@ -840,7 +835,7 @@ namespace Common.Driver
                 {
                     returnType = DriverErrors.errorReadRts;
                 }
-            } while ((returnType == 0) && ((sicHeader[BITSHIFT8BIT + 1] != 0) || (sicHeader[BITSHIFT8BIT] != 0)));
+            } while ((returnType == 0) && ((sicHeader[SH_BLSEQHIG - 1] != 0) || (sicHeader[SH_BLSEQLOW - 1] != 0)));
 
 
             if (returnType != 0)
