@@ -426,7 +426,7 @@ namespace UpdateWavescan
         ProtocolCommand cmdRestart = new ProtocolCommand();
         cmdRestart.WriteBytes(new byte[] { 0x40, 0xE0, 0x71, 0x01 }, 4);
 
-        uint _startAddress = startAddress;
+        uint address = startAddress;
         ProtocolCommand cmd = new ProtocolCommand();
         // Block number 1 selects command 0x0B and any other number selects 0x0A. The
         // microcontroller image uses block 0.
@@ -444,16 +444,16 @@ namespace UpdateWavescan
 
         Communication.StartRs232(this.Id, false);
         Communication.SetSystemCommand(this.Id, true);
-        if (ProgressChanged != null) { ProgressChanged(-1, (int)dataBytes.Length); }
+        if (ProgressChanged != null) { ProgressChanged(-1, dataBytes.Length); }
 
         while (dataLen > 0)
         {
           // The address shown is an offset from the start address, and it is compared with the
           // payload length, not the frame length. It can therefore exceed that total by up to 6
           // bytes.
-          StatusText = "Send bytes for address: " + String.Format("{0:X8}", _startAddress - startAddress) + String.Format(" / {0:X8}", dataBytes.Length);
+          StatusText = "Send bytes for address: " + String.Format("{0:X8}", address - startAddress) + String.Format(" / {0:X8}", dataBytes.Length);
 
-          if (ProgressChanged != null) { ProgressChanged(0, (int)(_startAddress - startAddress)); }
+          if (ProgressChanged != null) { ProgressChanged(0, (int)(address - startAddress)); }
 
           int retry = 10;
 
@@ -466,7 +466,7 @@ namespace UpdateWavescan
           cmd.WriteByte(cmdR);
           // The address is sent as 4 bytes in little-endian order and advances by the size of each
           // block, so every block lands right after the previous one.
-          cmd.WriteBytes(BitConverter.GetBytes(_startAddress), 4);
+          cmd.WriteBytes(BitConverter.GetBytes(address), 4);
 
           do
           {
@@ -496,7 +496,7 @@ namespace UpdateWavescan
           }
           while (retry > 0);
 
-          _startAddress += (uint)remLen;
+          address += (uint)remLen;
           dataLen -= remLen;
           index += remLen;
 
@@ -507,7 +507,7 @@ namespace UpdateWavescan
           }
         }
 
-        if (ProgressChanged != null) { ProgressChanged(-2, (int)-1); }
+        if (ProgressChanged != null) { ProgressChanged(-2, -1); }
         Communication.SetSystemCommand(this.Id, false);
         Communication.StopRs232(this.Id, false);
       }

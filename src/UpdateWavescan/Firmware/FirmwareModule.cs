@@ -10,12 +10,12 @@ namespace UpdateWavescan.Firmware
   {
     #region definitions
 
-    public const string FpgaDll = "FPGA_60052C.bit";
-    public const string FpgaT2Dll = "FPGA_T_II_620503.bit";
-    public const string FpgaFftDll = "FPGA_FFT_630031.bit";
-    public const string UcDll = "wave_scan_dual.mot";
+    public const string FpgaFile = "FPGA_60052C.bit";
+    public const string FpgaT2File = "FPGA_T_II_620503.bit";
+    public const string FpgaFftFile = "FPGA_FFT_630031.bit";
+    public const string UcFile = "wave_scan_dual.mot";
     public const string UcMap = "wave_scan_dual.map";
-    public const string UcFlasherDll = "wsd_FlashProg.mot";
+    public const string UcFlasherFile = "wsd_FlashProg.mot";
 
     #endregion
 
@@ -36,9 +36,9 @@ namespace UpdateWavescan.Firmware
 			// Each loader returns null on success, so ?? stops at the first error message.
 			// Firmwares after that one stay null.
 			return
-				LoadFpgaBin (FpgaDll, out FirmwareFpga) ??
-				LoadFpgaBin (FpgaT2Dll, out FirmwareFpgaT2) ??
-				LoadFpgaBin (FpgaFftDll, out FirmwareFpgaFft) ??
+				LoadFpgaBin (FpgaFile, out FirmwareFpga) ??
+				LoadFpgaBin (FpgaT2File, out FirmwareFpgaT2) ??
+				LoadFpgaBin (FpgaFftFile, out FirmwareFpgaFft) ??
 				LoadWsMot (out FirmwareMicroCont);
 		}
 
@@ -115,25 +115,25 @@ namespace UpdateWavescan.Firmware
 		{
 			microcontroller = null;
 
-			Stream stream = GetStreamFromAssembly(UcDll);
-			if (stream == null)
+			Stream microStream = GetStreamFromAssembly(UcFile);
+			if (microStream == null)
 				return "Error! Embedded resource wave_scan_dual.mot not found!";
 
-			Stream stream2 = GetStreamFromAssembly(UcFlasherDll);
-			if (stream2 == null)
+			Stream flasherStream = GetStreamFromAssembly(UcFlasherFile);
+			if (flasherStream == null)
 				return "Error! Embedded resource wsd_FlashProg.mot not found!";
 
-			Stream stream3 = GetStreamFromAssembly(UcMap);
-			if (stream3 == null)
+			Stream mapStream = GetStreamFromAssembly(UcMap);
+			if (mapStream == null)
 				return "Error! Embedded resource wave_scan_dual.map not found!";
 
 			try
 			{
 				microcontroller = new Microcontroller();
-				string error = microcontroller.LoadMicroFirmware(stream, stream3) ?? microcontroller.LoadFlasherFirmware (stream2);
+				string error = microcontroller.LoadMicroFirmware(microStream, mapStream) ?? microcontroller.LoadFlasherFirmware (flasherStream);
 				if (error != null)
 					return error;
-				microcontroller.AssemblyName = UcDll + " " + microcontroller.GetVersion();
+				microcontroller.AssemblyName = UcFile + " " + microcontroller.GetVersion();
 			}
 			catch (Exception ex)
 			{
@@ -170,11 +170,11 @@ namespace UpdateWavescan.Firmware
 			{
 				FileInfo paraFile = new FileInfo(fileInfo.DirectoryName + "\\update.param");
 				List<string> updateCfg = new List<string>();
-				using (StreamReader sw = paraFile.OpenText())
+				using (StreamReader reader = paraFile.OpenText())
 				{
-					while (!sw.EndOfStream)
+					while (!reader.EndOfStream)
 					{
-						updateCfg.Add(sw.ReadLine());
+						updateCfg.Add(reader.ReadLine());
 					}
 				}
 					// A listed item is enabled only if its value starts with "1". Items missing
@@ -196,19 +196,19 @@ namespace UpdateWavescan.Firmware
 						EnabledFirmwareTypes.Add(FirmwareType.ftFPGA_WS_FFT);
 					}
 
-					string fft_path = updateCfg.FirstOrDefault(p => p.ToLower().StartsWith("fft_file_path"));
-					if (fft_path != null)
+					string fftPathLine = updateCfg.FirstOrDefault(p => p.ToLower().StartsWith("fft_file_path"));
+					if (fftPathLine != null)
 					{
 						try
 						{
-							FileInfo extern_fftFile = new FileInfo(fft_path.Substring("fft_file_path".Length).Replace("=", "").Replace("\"", "").Trim());
-							if (extern_fftFile.Exists)
+							FileInfo externFftFile = new FileInfo(fftPathLine.Substring("fft_file_path".Length).Replace("=", "").Replace("\"", "").Trim());
+							if (externFftFile.Exists)
 							{
-								FPGA fpga_fft;
-								string retVal = LoadFpgaBinFromFile(extern_fftFile, out fpga_fft);
+								FPGA fpgaFft;
+								string retVal = LoadFpgaBinFromFile(externFftFile, out fpgaFft);
 								if (retVal == null)
 								{
-									FirmwareFpgaFft = fpga_fft;
+									FirmwareFpgaFft = fpgaFft;
 								}
 								else
 								{
@@ -235,11 +235,11 @@ namespace UpdateWavescan.Firmware
       return null;
     }
 
-		private static bool IsEnabledByConfigLine(string itemName, List<string> lines, bool defaulValue)
+		private static bool IsEnabledByConfigLine(string itemName, List<string> lines, bool defaultValue)
 		{
 			if (string.IsNullOrEmpty(itemName) || (lines == null))
 			{
-				return defaulValue;
+				return defaultValue;
 			}
 			string enabled = (lines.FirstOrDefault(p => p.Split('=')[0].Trim().ToLower() == itemName.ToLower()));
 			if (enabled != null)
@@ -249,7 +249,7 @@ namespace UpdateWavescan.Firmware
 				enabled = enabled.Replace ("=", "").Trim ();
 				return enabled.StartsWith("1");
 			}
-			return defaulValue;
+			return defaultValue;
 		}
 
     public static byte[] GetFirmwareBytesByType(FirmwareType neededType)

@@ -42,17 +42,17 @@ namespace UpdateWavescan.Firmware
                     byte dataLen = 0;
                     byte[] data = new byte[16];
 
-                    List<string> myLines = new List<string>();
+                    List<string> lines = new List<string>();
 
                     using (var reader = new StreamReader(stream))
                     {
                         while (!reader.EndOfStream)
                         {
-                            myLines.Add(reader.ReadLine());
+                            lines.Add(reader.ReadLine());
                         }
                     }
 
-                    foreach (string strLine in myLines)
+                    foreach (string strLine in lines)
                     {
                         if (SplitDataLine(strLine, ref address, ref dataLen, data))
                         {
@@ -66,8 +66,8 @@ namespace UpdateWavescan.Firmware
                             // below the first record's address is appended where the image ends.
                             if (firmware.Length < (long)address - firstAddress)
                             {
-                                long lenToCond = (address - firstAddress) - firmware.Length;
-                                for (int i = 0; i < lenToCond; i++) firmware.WriteByte(0);
+                                long gapLength = (address - firstAddress) - firmware.Length;
+                                for (int i = 0; i < gapLength; i++) firmware.WriteByte(0);
                             }
                             firmware.Write(data, 0, dataLen);
                         }
@@ -85,8 +85,8 @@ namespace UpdateWavescan.Firmware
                         // Info layout is six version bytes at offsets 0..5 followed by the 8-byte
                         // DateTime.ToBinary value at 6..13, which CreateDateTime reads back.
                         DateTime dt = DateTime.Now;
-                        byte[] dtdData = BitConverter.GetBytes(dt.ToBinary());
-                        infoData.Write(dtdData, 0, dtdData.Length);
+                        byte[] timeBytes = BitConverter.GetBytes(dt.ToBinary());
+                        infoData.Write(timeBytes, 0, timeBytes.Length);
                     }
 
                     // Two zero bytes are always appended after the image.
@@ -144,13 +144,13 @@ namespace UpdateWavescan.Firmware
 
             foreach (string line in mapLines.Where(p => p.StartsWith(@"CONST") && p.TrimEnd().Length > 5))
             {
-                var tmp = line.Remove(0, 5);
-                tmp = tmp.TrimStart();
-                if (tmp.IndexOf(" ") == 8)
+                var rest = line.Remove(0, 5);
+                rest = rest.TrimStart();
+                if (rest.IndexOf(" ") == 8)
                 {
                     try
                     {
-                        retAddr = Convert.ToUInt32(tmp.Substring(0, 8), 16);
+                        retAddr = Convert.ToUInt32(rest.Substring(0, 8), 16);
                         break;
                     }
                     catch
@@ -184,7 +184,6 @@ namespace UpdateWavescan.Firmware
         {
             if (infoStream != null && infoStream.Length > inx)
             {
-                infoStream.ToArray();
                 infoStream.Position = inx;
                 return (byte)infoStream.ReadByte();
             }
@@ -208,7 +207,7 @@ namespace UpdateWavescan.Firmware
         private string GetDevVersion()
         {
             // Offsets 4 and 5 form a little-endian 16-bit value, e.g. 0x34 and 0x12 give "-1234".
-            return String.Format("-{0:X}", ((UInt16)(ReadInfoByte(4 + 1) << 8) + ReadInfoByte(4 + 0)));
+            return String.Format("-{0:X}", ((ReadInfoByte(5) << 8) + ReadInfoByte(4)));
         }
 
         public byte VersionMajor
