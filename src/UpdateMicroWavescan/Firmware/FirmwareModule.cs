@@ -8,10 +8,10 @@ namespace UpdateMicroWavescan.Firmware
 {
 	public static class FirmwareModule
 	{
-		public const string FPGA1_Dll = "FPGA_30_25_07.bin";
-		public const string FPGA2_Dll = "FPGA_40_24_06.bin";
-        public const string uC_DLL = "micro_wave_scan.mot";
-        public const string uC_FlasherDLL = "mws_FlashProg.mot";
+		public const string FPGA1_File = "FPGA_30_25_07.bin";
+		public const string FPGA2_File = "FPGA_40_24_06.bin";
+        public const string uC_File = "micro_wave_scan.mot";
+        public const string uC_FlasherFile = "mws_FlashProg.mot";
 		
 
 		public static FPGA FirmwareFpga1;
@@ -23,9 +23,9 @@ namespace UpdateMicroWavescan.Firmware
 		/// </summary>
 		public static string LoadFirmwares()
 		{
-            return LoadFpgaBin(FPGA1_Dll, out FirmwareFpga1) ??
-                   LoadFpgaBin(FPGA2_Dll, out FirmwareFpga2) ??
-                   LoadMicroMot(uC_DLL, uC_FlasherDLL, out FirmwareMicroCont);
+            return LoadFpgaBin(FPGA1_File, out FirmwareFpga1) ??
+                   LoadFpgaBin(FPGA2_File, out FirmwareFpga2) ??
+                   LoadMicroMot(uC_File, uC_FlasherFile, out FirmwareMicroCont);
 		}
 
 		private static string LoadFpgaBin(string resName, out FPGA module)
@@ -71,12 +71,12 @@ namespace UpdateMicroWavescan.Firmware
 		private static Stream GetStreamFromAssembly(string resourceName)
 		{
 
-			Assembly ass = Assembly.GetExecutingAssembly();
+			Assembly assembly = Assembly.GetExecutingAssembly();
             // Matches on a substring, so the first resource name containing the file name is used.
-            string str = ass.GetManifestResourceNames().FirstOrDefault(p => p.Contains(resourceName));
-            if (!string.IsNullOrEmpty(str))
+            string resName = assembly.GetManifestResourceNames().FirstOrDefault(p => p.Contains(resourceName));
+            if (!string.IsNullOrEmpty(resName))
             {
-                return ass.GetManifestResourceStream(str);
+                return assembly.GetManifestResourceStream(resName);
             }
 			return null;
 		}

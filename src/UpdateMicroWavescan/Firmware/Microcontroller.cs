@@ -42,16 +42,16 @@ namespace UpdateMicroWavescan.Firmware
                 try
                 {
                     firmware = new MemoryStream();
-                    bool firstaddress = true;
-                    uint fistAddress = 0;
+                    bool isFirstAddress = true;
+                    uint firstAddress = 0;
                     uint address = 0;
                     byte dataLength = 0;
                     List<string> dataLines = new List<string>();
-                    using (StreamReader textreader = new StreamReader(stream))
+                    using (StreamReader reader = new StreamReader(stream))
                     {
-                        while (!textreader.EndOfStream)
+                        while (!reader.EndOfStream)
                         {
-                            dataLines.Add(textreader.ReadLine());
+                            dataLines.Add(reader.ReadLine());
                         }
                     }
 
@@ -60,10 +60,10 @@ namespace UpdateMicroWavescan.Firmware
                         byte[] data = new byte[MaxBlockLen];
                         if (SplitDataLine(dataLine, ref address, ref dataLength, data))
                         {
-                            if (firstaddress)
+                            if (isFirstAddress)
                             {
-                                fistAddress = address;
-                                firstaddress = false;
+                                firstAddress = address;
+                                isFirstAddress = false;
                             }
                             // The record at this address also supplies the build info bytes,
                             // followed by the load time, in the shared info stream.
@@ -71,22 +71,22 @@ namespace UpdateMicroWavescan.Firmware
                             {
                                 DateTime dt = DateTime.Now;
                                 infoData.Write(data, 0, BuildInfoMinLen);
-                                byte[] filler = BitConverter.GetBytes(dt.ToBinary());
-                                infoData.Write(filler, 0, filler.Length);
+                                byte[] timeBytes = BitConverter.GetBytes(dt.ToBinary());
+                                infoData.Write(timeBytes, 0, timeBytes.Length);
                             }
                             // Only gaps going forward are filled. A record at a lower address is
                             // appended where the stream ends.
-                            if (firmware.Length < (long)address - fistAddress)
+                            if (firmware.Length < (long)address - firstAddress)
                             {
-                                long countZeros = (address - fistAddress) - firmware.Length;
+                                long countZeros = (address - firstAddress) - firmware.Length;
                                 for (int j = 0; j < countZeros; j++)
-                                    firmware.WriteByte((byte)0);
+                                    firmware.WriteByte(0);
                             }
                             firmware.Write(data, 0, dataLength);
                         }
                     }
-                    firmware.WriteByte((byte)0);
-                    firmware.WriteByte((byte)0);
+                    firmware.WriteByte(0);
+                    firmware.WriteByte(0);
                 }
                 catch (Exception e)
                 {
@@ -204,10 +204,10 @@ namespace UpdateMicroWavescan.Firmware
 		{
 			get 
 			{
-				byte[] vRetVal = new byte[FlashStart + firmwareMicro.Length];
-                Buffer.BlockCopy(firmwareFlasher.ToArray(), 0, vRetVal, 0, (int)firmwareFlasher.Length);
-                Buffer.BlockCopy(firmwareMicro.ToArray(), 0, vRetVal, FlashStart, (int)firmwareMicro.Length);
-				return vRetVal;
+				byte[] retVal = new byte[FlashStart + firmwareMicro.Length];
+                Buffer.BlockCopy(firmwareFlasher.ToArray(), 0, retVal, 0, (int)firmwareFlasher.Length);
+                Buffer.BlockCopy(firmwareMicro.ToArray(), 0, retVal, FlashStart, (int)firmwareMicro.Length);
+				return retVal;
 			}
 		}
 	}

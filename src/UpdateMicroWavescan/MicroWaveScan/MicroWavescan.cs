@@ -140,14 +140,14 @@ namespace UpdateMicroWavescan.MicroWaveScan
             ProtocolCommand command = new ProtocolCommand();
             command.WriteBytes(new byte[4]
       {
-        (byte) 118,
-        (byte) 3,
+        0x76,
+        0x03,
         y,
         !inv ? (byte) 0 : (byte) 1
       }, 4);
             foreach (byte character in System.Text.Encoding.ASCII.GetBytes(str))
                 command.WriteByte(character);
-            command.WriteByte((byte)0);
+            command.WriteByte(0);
             string error = Communication.SendCommand(this.Id, command);
             if (error == null)
                 return;
@@ -160,8 +160,8 @@ namespace UpdateMicroWavescan.MicroWaveScan
             ProtocolCommand command = new ProtocolCommand();
             command.WriteBytes(new byte[6]
       {
-        (byte) 118,
-        (byte) 4,
+        0x76,
+        0x04,
         y,
         start,
         end,
@@ -178,8 +178,8 @@ namespace UpdateMicroWavescan.MicroWaveScan
         {
             this.CommonCommand(new byte[3]
       {
-        (byte) 240,
-        (byte) 1,
+        0xF0,
+        0x01,
         this.fFPGATyp
       }, "Delete Flash FPGA", "Delete Flash");
         }
@@ -188,8 +188,8 @@ namespace UpdateMicroWavescan.MicroWaveScan
         {
             this.CommonCommand(new byte[3]
       {
-        (byte) 240,
-        (byte) 2,
+        0xF0,
+        0x02,
         this.fFPGATyp
       }, "Write Flash FPGA", "Write Flash");
         }
@@ -198,15 +198,15 @@ namespace UpdateMicroWavescan.MicroWaveScan
         {
             this.CommonCommand(new byte[3]
       {
-        (byte) 240,
-        (byte) 3,
+        0xF0,
+        0x03,
         this.fFPGATyp
       }, "Check Flash FPGA", "Check Flash");
         }
 
         private void Delete_RAM()
         {
-            this.CommonCommand(new byte[2] { (byte) 240, (byte) 16 }, "Delete RAM", "Delete RAM");
+            this.CommonCommand(new byte[2] { 0xF0, 0x10 }, "Delete RAM", "Delete RAM");
         }
 
         /// <summary>
@@ -217,9 +217,9 @@ namespace UpdateMicroWavescan.MicroWaveScan
         {
             this.InfoText = status;
             this.DisplayClear();
-            this.DisplayDrawBar((byte)3, (byte)0, (byte)128, (byte)64);
-            this.DisplayTextCenter((byte)4, false, display);
-            this.DisplayDrawBar((byte)5, (byte)0, (byte)128, (byte)2);
+            this.DisplayDrawBar(3, 0, 128, 0x40);
+            this.DisplayTextCenter(4, false, display);
+            this.DisplayDrawBar(5, 0, 128, 0x02);
             this.DisplayRefresh();
             ProtocolCommand command = new ProtocolCommand();
             command.WriteBytes(cmdPart, cmdPart.Length);
@@ -239,7 +239,7 @@ namespace UpdateMicroWavescan.MicroWaveScan
             this.InfoText = "Flasher Programm is running";
             this.StatusText = "Run Flasher...";
             ProtocolCommand command = new ProtocolCommand();
-            command.WriteBytes(new byte[2]{(byte) 240, (byte) 249}, 2);
+            command.WriteBytes(new byte[2]{0xF0, 0xF9}, 2);
             string error = Communication.SendCommand(this.Id, command);
             if (error != null)
             {
@@ -255,7 +255,7 @@ namespace UpdateMicroWavescan.MicroWaveScan
         {
             this.InfoText = "Programm Start";
             ProtocolCommand command = new ProtocolCommand();
-            command.WriteBytes(new byte[2]{(byte) 240, (byte) 251}, 2);
+            command.WriteBytes(new byte[2]{0xF0, 0xFB}, 2);
             string error = Communication.SendCommand(this.Id, command);
             if (error != null)
             {
@@ -277,7 +277,7 @@ namespace UpdateMicroWavescan.MicroWaveScan
         private void WaitForInstrument(bool isAfterReset)
         {
             ProtocolCommand command = new ProtocolCommand();
-            command.WriteByte((byte)3);
+            command.WriteByte(3);
             for (int index = 0; index < 50; ++index)
             {
                 if (isAfterReset)
@@ -303,25 +303,25 @@ namespace UpdateMicroWavescan.MicroWaveScan
         private bool CRC_OK_FPGAFlash()
         {
             ProtocolCommand command = new ProtocolCommand();
-            command.WriteBytes(new byte[2] { (byte) 240, (byte) 4 }, 2);
+            command.WriteBytes(new byte[2] { 0xF0, 0x04 }, 2);
             ProtocolMessage resultMessage = new ProtocolMessage();
             Communication.SendCommand(this.Id, command, ref resultMessage);
             // The send result is ignored here, so a failed send is judged only by what the reply
             // message holds.
             ushort crcResult = resultMessage.GetUShort(0);
             // Zero means the flash checksum matched. Any other value is a checksum error.
-            if ((int)crcResult == 0)
+            if (crcResult == 0)
             {
-                this.DisplayTextCenter((byte) 4, false, "Check FLASH OK ");
+                this.DisplayTextCenter(4, false, "Check FLASH OK ");
                 this.DisplayRefresh();
                 this.DisplayDefault();
             }
             else
             {
-                this.DisplayTextCenter((byte) 4, false, "Check FLASH Error");
+                this.DisplayTextCenter(4, false, "Check FLASH Error");
                 this.DisplayRefresh();
             }
-            return (int)crcResult == 0;
+            return crcResult == 0;
         }
         #endregion
 
@@ -337,16 +337,16 @@ namespace UpdateMicroWavescan.MicroWaveScan
             // For this program kind the version is derived from the device info, not queried. For
             // example, high 1 and low 4 give 1*256+4 = 260, which is at least 260, so the result
             // is 87. A lower firmware version gives 0.
-            if (this.devInfo.KindOfProgram == (ushort)3)
-                version = (uint)((int)(ushort)this.devInfo.GetFirmwareVerHigh() * 256 + (int)(ushort)this.devInfo.GetFirmwareVerLow() >= 260 ?  87 : 0);
+            if (this.devInfo.KindOfProgram == 3)
+                version = this.devInfo.GetFirmwareVerHigh() * 256 + this.devInfo.GetFirmwareVerLow() >= 260 ? 87U : 0U;
             else
             {
                 ProtocolCommand command = new ProtocolCommand();
                 command.WriteBytes(new byte[3]
         {
-          (byte) 240,
-          (byte) 226,
-          (byte) 0
+          0xF0,
+          0xE2,
+          0x00
         }, 3);
                 ProtocolMessage resultMessage = new ProtocolMessage();
                 string error = Communication.SendCommand(this.Id, command, ref resultMessage);
@@ -381,7 +381,7 @@ namespace UpdateMicroWavescan.MicroWaveScan
             this.fFPGATyp = fpgaType;
             try
             {
-                if (this.ReadInstVersion() > (uint)byte.MaxValue && this.DownloadDataFast(data, 262176U, (byte)1))
+                if (this.ReadInstVersion() > byte.MaxValue && this.DownloadDataFast(data, 0x40020, 1))
                 {
                     this.Delete_FPGAFlash();
                     this.Write_FPGAFlash();
@@ -423,9 +423,9 @@ namespace UpdateMicroWavescan.MicroWaveScan
             try
             {
                 this.DisplayClear();
-                this.DisplayDrawBar((byte)3, (byte)0, (byte)128, (byte)64);
-                this.DisplayTextCenter((byte)4, false, "Upload Data");
-                this.DisplayDrawBar((byte)5, (byte)0, (byte)128, (byte)2);
+                this.DisplayDrawBar(3, 0, 128, 0x40);
+                this.DisplayTextCenter(4, false, "Upload Data");
+                this.DisplayDrawBar(5, 0, 128, 0x02);
                 this.DisplayRefresh();
                 System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
                 memoryStream.Write(System.BitConverter.GetBytes(dataBytes.Length + 6), 0, 4);
@@ -437,16 +437,16 @@ namespace UpdateMicroWavescan.MicroWaveScan
                 ProtocolCommand retryCommand = new ProtocolCommand();
                 retryCommand.WriteBytes(new byte[4]
         {
-          (byte) 64,
-          (byte) 240,
-          (byte) 113,
-          (byte) 1
+          0x40,
+          0xF0,
+          0x71,
+          0x01
         }, 4);
                 uint address = startAddress;
                 ProtocolCommand addressCommand = new ProtocolCommand();
                 // The RAM block number selects the block command byte: 1 gives 11, any other value
                 // gives 10.
-                byte blockCommand = ramBlockNr == (byte)1 ? (byte)11 : (byte)10;
+                byte blockCommand = ramBlockNr == 1 ? (byte)0x0B : (byte)0x0A;
                 long remaining = memoryStream.Length;
                 long count = blockSize;
                 if (remaining < count)
@@ -461,14 +461,14 @@ namespace UpdateMicroWavescan.MicroWaveScan
                     this.ProgressChanged(-1, dataBytes.Length);
                 while (remaining > 0)
                 {
-                    this.StatusText = "Send bytes for address: " + string.Format("{0:X8}", (object)(address - startAddress)) + string.Format(" / {0:X8}", (object)dataBytes.Length);
+                    this.StatusText = "Send bytes for address: " + string.Format("{0:X8}", address - startAddress) + string.Format(" / {0:X8}", dataBytes.Length);
                     if (this.ProgressChanged != null)
                         this.ProgressChanged(0, (int)(address - startAddress));
                     // Each block gets 10 attempts. After each failure retryCommand is sent first
                     // and then the same block is resent.
                     int trials = 10;
                     byte[] block = new byte[count];
-                    System.Buffer.BlockCopy((Array)allBytes, (int)offset, (Array)block, 0, block.Length);
+                    System.Buffer.BlockCopy(allBytes, (int)offset, block, 0, block.Length);
                     ProtocolCommand dataCommand = new ProtocolCommand();
                     dataCommand.WriteBytes(block, block.Length);
                     addressCommand.Clear();
@@ -488,7 +488,7 @@ namespace UpdateMicroWavescan.MicroWaveScan
                             --trials;
                             Communication.SendCommand(this.Id, retryCommand);
                             this.InfoText = ex.Message;
-                            this.InfoText = "Communication error. remaining trials: " + (object)trials;
+                            this.InfoText = "Communication error. remaining trials: " + trials;
                             if (trials == 0)
                             {
                                 this.InfoText = "Communication error after 10 trials.";
@@ -535,7 +535,7 @@ namespace UpdateMicroWavescan.MicroWaveScan
                 uint instVersion = this.ReadInstVersion();
                 if (instVersion != 0U)
                 {
-                    if (instVersion <= (uint)byte.MaxValue)
+                    if (instVersion <= byte.MaxValue)
                     {
                         MicroWavescanOld microWavescanOld = new MicroWavescanOld(this.Id, uCBytes, uCBytes.Length, (short)instVersion, ref this.InfoChanged);
                         if ((result = microWavescanOld.DownloadData()))
@@ -544,7 +544,7 @@ namespace UpdateMicroWavescan.MicroWaveScan
                     else
                     {
                         this.Delete_RAM();
-                        if ((result = this.DownloadDataFast(uCBytes, 319484U, (byte)0)))
+                        if ((result = this.DownloadDataFast(uCBytes, 0x4DFFC, 0)))
                             this.StartFlasherProgram();
                     }
                 }
@@ -576,8 +576,8 @@ namespace UpdateMicroWavescan.MicroWaveScan
             this.StatusText = "Update...";
             if (FirmwareModule.FirmwareMicroCont.IsLoaded)
             {
-                if (this.DownloaduCProgramm(FirmwareModule.FirmwareMicroCont.FirmwareBytes) && this.DownloadFPGAProgramm(FirmwareModule.FirmwareFpga1.FirmwareBytes, (byte)1))
-                    this.DownloadFPGAProgramm(FirmwareModule.FirmwareFpga2.FirmwareBytes, (byte)2);
+                if (this.DownloaduCProgramm(FirmwareModule.FirmwareMicroCont.FirmwareBytes) && this.DownloadFPGAProgramm(FirmwareModule.FirmwareFpga1.FirmwareBytes, 1))
+                    this.DownloadFPGAProgramm(FirmwareModule.FirmwareFpga2.FirmwareBytes, 2);
             }
             else
             {
@@ -654,8 +654,8 @@ namespace UpdateMicroWavescan.MicroWaveScan
                         }
                     }
                 }
-                while ((int)uByte != 0);
-                return (int)uByte == 0;
+                while (uByte != 0);
+                return uByte == 0;
             }
             #endregion
             #region internal functions
